@@ -201,7 +201,7 @@ namespace SolvaVo.App.FreeSMS
             if (package.FragmentationRequired)
             {
                 SMS[] fragments = package.Fragment();
-                if ((package.Options & SMS.SMSOption.RearOrder) == SMS.SMSOption.RearOrder)
+                if ((package.Options & FragmentOptions.ReverseOrder) == FragmentOptions.ReverseOrder)
                 {
                     for (int index = fragments.Length - 1; index >= 0; index--)
                     {

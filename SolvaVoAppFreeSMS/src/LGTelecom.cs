@@ -226,7 +226,7 @@ namespace SolvaVo.App.FreeSMS
             {
                 SMS[] packages = package.Fragment();
 
-                if ((package.Options & SMS.SMSOptions.Reverse) == SMS.SMSOptions.Reverse)
+                if ((package.Options & FragmentOptions.ReverseOrder) == FragmentOptions.ReverseOrder)
                 {
                     for (int I = packages.Length - 1; I >= 0; I--)
                     {

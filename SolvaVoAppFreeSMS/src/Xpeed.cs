@@ -211,9 +211,9 @@ namespace SolvaVo.App.FreeSMS
             {
                 SMS[] fragments = package.Fragment();
 
-                const SMSOptionFlags order = SMSOptionFlags.LargeMessage_ReverseOrder;
+                const FragmentOptions order = FragmentOptions.ReverseOrder;
 
-                if ((package.Options & SMSOptionFlags.LargeMessage_ReverseOrder) == order)
+                if ((package.Options & FragmentOptions.ReverseOrder) == order)
                 {
                     for (int i = fragments.Length - 1; i >= 0; i--)
                         SendAtomic(fragments[i]);

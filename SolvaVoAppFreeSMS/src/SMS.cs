@@ -68,7 +68,8 @@ namespace SolvaVo.App.FreeSMS
                     ms = new MemoryStream();
                 }
             }
-            contents.Add(KoreanEncoding.GetString(ms.ToArray()));
+            if (ms.Position > 0)
+                contents.Add(KoreanEncoding.GetString(ms.ToArray()));
 
             List<SMS> objects = new List<SMS>();
             foreach (string content in contents)

@@ -208,7 +208,7 @@ namespace SolvaVo.App.FreeSMS
             {
                 SMS[] list = package.Fragment();
                 
-                if ((package.Options & MessageOption.BackToFront) == MessageOption.BackToFront)
+                if ((package.Options & FragmentOptions.ReverseOrder) == FragmentOptions.ReverseOrder)
                 {
                     for (int i = list.Length - 1; i >= 0; --i)
                         SendAtomic(list[i]);
