@@ -1,0 +1,53 @@
+using System.Linq;
+using Xunit;
+
+namespace SolvaVo.App.FreeSMS.Tests
+{
+    public class HanafosTests
+    {
+        [Fact]
+        public void LoginAcceptsTheRightPasswordAndRefusesAWrongOne()
+        {
+            Providers.LogIn("Hanafos", "hong", "hong1234");
+            Providers.AssertRefused("Hanafos", "hong", "wrong", "로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
+        }
+
+        [Fact]
+        public void StatusCountsTheMessagesSentAgainstThePlan()
+        {
+            ISMSProvider hanafos = Providers.LogIn("Hanafos", "hong", "hong1234");
+            AccountStatus before = hanafos.GetStatus();
+            hanafos.Send(Providers.Package("0102000000", "안녕하세요"));
+            AccountStatus after = hanafos.GetStatus();
+
+            Assert.Equal("홍길동", after.UserName);
+            Assert.Equal(50, after.Total);
+            Assert.Equal(before.Used + 1, after.Used);
+        }
+
+        [Fact]
+        public void LongMessagesAreSentInPiecesInOrderAndBackToFront()
+        {
+            Providers.AssertLongMessagesSentInPieces(Providers.LogIn("Hanafos", "hong", "hong1234"), "0102000001", "0102000002");
+        }
+
+        [Fact]
+        public void AMessagePastTheQuotaIsInTheFailedList()
+        {
+            ISMSProvider hanafos = Providers.LogIn("Hanafos", "online", "online1234");
+            hanafos.Send(Providers.Package("0102000003", "무료 건수 초과"));
+
+            Assert.Equal(0, hanafos.GetStatus().Total);
+            Assert.Equal(new string[] { "무료 건수 초과" }, Providers.SentTo(hanafos, "0102000003", "실패").Select(history => history.Message));
+        }
+
+        [Fact]
+        public void AddressBookListsTheContacts()
+        {
+            Contact[] contacts = Providers.LogIn("Hanafos", "hong", "hong1234").GetAddressBook();
+
+            Assert.Equal(new string[] { "이몽룡", "성춘향" }, contacts.Select(contact => contact.Name));
+            Assert.Equal(new string[] { "010-1111-2222", "02-555-1234", "mong@example.com" }, new string[] { contacts[0].Mobile, contacts[0].Phone, contacts[0].Email });
+        }
+    }
+}
