@@ -15,14 +15,7 @@ namespace SolvaVo.App.FreeSMS.Tests
         [Fact]
         public void StatusCountsTheMessagesSentAgainstThePlan()
         {
-            ISMSProvider hanafos = Providers.LogIn("Hanafos", "hong", "hong1234");
-            AccountStatus before = hanafos.GetStatus();
-            hanafos.Send(Providers.Package("0102000000", "안녕하세요"));
-            AccountStatus after = hanafos.GetStatus();
-
-            Assert.Equal("홍길동", after.UserName);
-            Assert.Equal(50, after.Total);
-            Assert.Equal(before.Used + 1, after.Used);
+            Providers.AssertStatusCountsASend(Providers.LogIn("Hanafos", "hong", "hong1234"), "홍길동", 50);
         }
 
         [Fact]

@@ -45,6 +45,20 @@ namespace SolvaVo.App.FreeSMS.Tests
         }
 
         /// <summary>
+        /// Reads the status before and after a message is sent: the message counts as used.
+        /// </summary>
+        internal static void AssertStatusCountsASend(ISMSProvider provider, string userName, int total)
+        {
+            AccountStatus before = provider.GetStatus();
+            provider.Send(Package("0102000000", "안녕하세요"));
+            AccountStatus after = provider.GetStatus();
+
+            Assert.Equal(userName, after.UserName);
+            Assert.Equal(total, after.Total);
+            Assert.Equal(before.Used + 1, after.Used);
+        }
+
+        /// <summary>
         /// Sends a long message in order to one recipient and back to front to another, and reads
         /// both back in the history in the order the pieces were sent.
         /// </summary>

@@ -29,10 +29,15 @@ ACCOUNTS = {
                                ('성춘향', '010-3333-4444', '031-777-5678', 'chun@example.com')]),
         'online': dict(password='online1234', name='박온라', plan='온라인', quota=0, contacts=[]),
     },
+    'lgtelecom': {
+        'lguser': dict(password='lg1234', name='이순신', quota=50, ui='U1001', mobile='0191234567'),
+    },
 }
-DOMAINS = {'hanafos': '.hanafos.com'}
-SITE_NAMES = {'hanafos': '하나포스'}
+DOMAINS = {'hanafos': '.hanafos.com', 'lgtelecom': '.lgtelecom.com', 'ez-i': '.ez-i.co.kr'}
+SITE_NAMES = {'hanafos': '하나포스', 'lgtelecom': 'LG 텔레콤', 'ez-i': 'LG 텔레콤'}
 SESSIONS = {}
+TOKENS = {}
+TICKETS = {}
 LOCK = threading.Lock()
 IDS = itertools.count(1)
 
@@ -77,6 +82,14 @@ def escape(value):
     return html.escape(str(value))
 
 
+def alert(text):
+    return page('<script>alert("%s");</script>' % text)
+
+
+def sent_alert(message):
+    return alert('전송되었습니다.' if message['ok'] else '무료 문자를 모두 사용하셨습니다.')
+
+
 # Hanafos
 
 def hanafos_login(request):
@@ -94,8 +107,7 @@ def hanafos_status(request, account):
 
 def hanafos_send(request, account):
     recipient = request.field('var_ToNumList').split(',')[0]
-    message = keep_message(account, request.field('var_FromNum'), recipient, request.field('Msg'))
-    return page('<script>alert("%s");</script>' % ('전송되었습니다.' if message['ok'] else '무료 문자를 모두 사용하셨습니다.'))
+    return sent_alert(keep_message(account, request.field('var_FromNum'), recipient, request.field('Msg')))
 
 
 def hanafos_list(ok):
@@ -114,6 +126,73 @@ def hanafos_address_book(request, account):
     return page('<table>', *rows, '</table>')
 
 
+# LG Telecom: its login starts a session on lgtelecom.com, whose token and ticket start one on ez-i.co.kr.
+
+def lgtelecom_login(request):
+    if request.log_in('lgtelecom', request.field('id'), request.field('password')) is None:
+        return alert('아이디 또는 비밀번호가 맞지 않습니다.')
+    return page('<script>location.replace("/redirect.jsp?afterLogin=");</script>')
+
+
+def lgtelecom_sms_login_command(request):
+    """Gives a token for the message service in a session, and an empty one without."""
+    account = request.session('lgtelecom')
+    token = secrets.token_hex(8) if account else ''
+    if account:
+        TOKENS[token] = account
+    return page('<form method="post" action="/jsp/mp/smsLogin.jsp">',
+                '<input type="hidden" name="TOKEN_REQUEST" \tvalue="%s"></form>' % token,
+                '<p class="name"><strong>%s님</strong></p>' % escape(account['name']) if account else '')
+
+
+def lgtelecom_sms_login(request):
+    account = TOKENS.pop(request.field('TOKEN_REQUEST'), None)
+    if account is None:
+        return alert('잘못된 요청입니다.')
+    ticket = secrets.token_hex(8)
+    TICKETS[ticket] = account
+    return page('<form method="post" action="http://lgtel.ez-i.co.kr/jsp/mp/smsPass.jsp">',
+                '<input type="hidden" name="data" value="%s">' % ticket,
+                '<input type="hidden" name="data" value="%s"></form>' % account['mobile'])
+
+
+def ezi_pass(request):
+    data = request.form.get('data', [''])
+    account = TICKETS.pop(data[0], None)
+    if account is None or data[1:] != [account['mobile']]:
+        return alert('잘못된 요청입니다.')
+    request.start_session('ez-i', account)
+    return page('<script>location.replace("http://cworld.ez-i.co.kr/mylgt2007/web2phone.asp");</script>')
+
+
+def ezi_web_to_phone(request, account):
+    return page('<form name="smsform" method="post" action="/mylgt2007/jsp/mp/SmsSendProc.asp">',
+                '<input name="UI" type="hidden" value="%s">' % account['ui'],
+                '<input name="MUI" type="hidden" value="%s"></form>' % account['mobile'],
+                '<strong>남은건수</strong> <strong><span class="accent">%d</span></strong>' % left(account),
+                '<strong>전송건수</strong> <strong><span class="accent">%d</span></strong>' % len(this_month(account)))
+
+
+def ezi_owns(request, account):
+    return (request.field('UI'), request.field('MUI')) == (account['ui'], account['mobile'])
+
+
+def ezi_send(request, account):
+    if not ezi_owns(request, account):
+        return alert('잘못된 요청입니다.')
+    return sent_alert(keep_message(account, request.field('aliasphone'), request.field('asRphone'), request.field('message')))
+
+
+def ezi_sent_list(request, account):
+    if not ezi_owns(request, account):
+        return alert('잘못된 요청입니다.')
+    cell = '<td class="t2000">%s</td>'
+    rows = ['<tr>' + ''.join(cell % escape(field) for field in (m['id'], m['sender'], m['recipient'], 'SMS', when(m)))
+            + '<td><a href="#" onclick="view(%d);return false">%s</a></td></tr>' % (m['id'], escape(m['text']))
+            for m in sent(account)]
+    return page('<table>', *rows, '</table>')
+
+
 # The pages by host and path: a page of a realm needs that realm's session.
 PAGES = {
     ('xlogon.hanafos.com', '/signup/proc.asp'): (None, hanafos_login),
@@ -122,8 +201,15 @@ PAGES = {
     ('smszone.hanafos.com', '/MyPage/SMS_List_Details_pop.asp'): ('hanafos', hanafos_list(True)),
     ('smszone.hanafos.com', '/MyPage/SMS_List_Details2_pop.asp'): ('hanafos', hanafos_list(False)),
     ('msnzone.hanafos.com', '/mypage/xls.asp'): ('hanafos', hanafos_address_book),
+    ('www.lgtelecom.com', '/siteminderagent/forms/lgtlogin.fcc'): (None, lgtelecom_login),
+    ('www.lgtelecom.com', '/SmsLoginCmd.lgtservice'): (None, lgtelecom_sms_login_command),
+    ('www.lgtelecom.com', '/jsp/mp/smsLogin.jsp'): (None, lgtelecom_sms_login),
+    ('lgtel.ez-i.co.kr', '/jsp/mp/smsPass.jsp'): (None, ezi_pass),
+    ('cworld.ez-i.co.kr', '/mylgt2007/web2phone.asp'): ('ez-i', ezi_web_to_phone),
+    ('cworld.ez-i.co.kr', '/mylgt2007/jsp/mp/SmsSendProc.asp'): ('ez-i', ezi_send),
+    ('cworld.ez-i.co.kr', '/mylgt2007/jsp/mp/mylgt_sendlist.asp'): ('ez-i', ezi_sent_list),
 }
-TLS_HOSTS = set()
+TLS_HOSTS = {'www.lgtelecom.com'}
 
 
 class Proxy(http.server.BaseHTTPRequestHandler):
