@@ -37,10 +37,8 @@ namespace SolvaVo.App.FreeSMS.Tests
         [Fact]
         public void AddressBookListsTheContacts()
         {
-            Contact[] contacts = Providers.LogIn("Hanafos", "hong", "hong1234").GetAddressBook();
-
-            Assert.Equal(new string[] { "이몽룡", "성춘향" }, contacts.Select(contact => contact.Name));
-            Assert.Equal(new string[] { "010-1111-2222", "02-555-1234", "mong@example.com" }, new string[] { contacts[0].Mobile, contacts[0].Phone, contacts[0].Email });
+            Assert.Equal(new string[] { "이몽룡|010-1111-2222|02-555-1234|mong@example.com", "성춘향|010-3333-4444|031-777-5678|chun@example.com" },
+                Providers.ContactLines(Providers.LogIn("Hanafos", "hong", "hong1234")));
         }
     }
 }

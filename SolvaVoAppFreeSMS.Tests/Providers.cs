@@ -44,6 +44,11 @@ namespace SolvaVo.App.FreeSMS.Tests
             return provider.GetHistories().Where(history => history.Recipients[0] == recipient && history.Status == status).ToArray();
         }
 
+        internal static string[] ContactLines(ISMSProvider provider)
+        {
+            return provider.GetAddressBook().Select(contact => string.Join("|", contact.Name, contact.Mobile, contact.Phone, contact.Email)).ToArray();
+        }
+
         /// <summary>
         /// Reads the status before and after a message is sent: the message counts as used.
         /// </summary>

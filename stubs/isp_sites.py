@@ -32,9 +32,14 @@ ACCOUNTS = {
     'lgtelecom': {
         'lguser': dict(password='lg1234', name='이순신', quota=50, ui='U1001', mobile='0191234567'),
     },
+    'megapass': {
+        'megauser': dict(password='mega1234', name='강감찬', quota=100, bonus=10,
+                         contacts=[('을지문덕', '010-5555-6666', '02-333-4444', 'eulji@example.com'),
+                                   ('계백', '010-7777-8888', '', 'gye@example.com')]),
+    },
 }
-DOMAINS = {'hanafos': '.hanafos.com', 'lgtelecom': '.lgtelecom.com', 'ez-i': '.ez-i.co.kr'}
-SITE_NAMES = {'hanafos': '하나포스', 'lgtelecom': 'LG 텔레콤', 'ez-i': 'LG 텔레콤'}
+DOMAINS = {'hanafos': '.hanafos.com', 'lgtelecom': '.lgtelecom.com', 'ez-i': '.ez-i.co.kr', 'megapass': '.megapass.net'}
+SITE_NAMES = {'hanafos': '하나포스', 'lgtelecom': 'LG 텔레콤', 'ez-i': 'LG 텔레콤', 'megapass': '메가패스'}
 SESSIONS = {}
 TOKENS = {}
 TICKETS = {}
@@ -59,7 +64,7 @@ def this_month(account):
 
 
 def left(account):
-    return account['quota'] - len(this_month(account))
+    return account['quota'] + account.get('bonus', 0) - len(this_month(account))
 
 
 def keep_message(account, sender, recipient, text):
@@ -193,6 +198,49 @@ def ezi_sent_list(request, account):
     return page('<table>', *rows, '</table>')
 
 
+# Megapass: its login form hands the inputs on to login.megapass.net, which starts a session on megapass.net.
+
+def form_page(action, inputs):
+    return page('<form name="loginForm" method="post" action="%s">' % action,
+                *['<input type="hidden" name="%s" value="%s">' % (name, escape(value)) for name, value in inputs], '</form>')
+
+
+def megapass_login_form(request):
+    return form_page('https://login.megapass.net/auth/loginauth.php',
+                     [(name, request.field(name)) for name in ('wbSurl', 'ktloginid', 'password')])
+
+
+def megapass_login_auth(request):
+    account = request.log_in('megapass', request.field('ktloginid'), request.field('password'))
+    back = 'http://megazone.megapass.net/common/login_auth.html?wbSurl=%s&method=mzLogin&wbResult=%s&wbCoop=megazone' % (
+        request.field('wbSurl'), 'Y' if account else 'N')
+    inputs = [('said', request.field('ktloginid'))] if account else []
+    return form_page('http://withkt.ktmobile.co.kr/auth/saidlogin.php', inputs + [('returl', urllib.parse.quote(back, safe=''))])
+
+
+def megapass_top(request, account):
+    return page('<a href="/" class="green b">메가존</a>',
+                '<p><span class="green b">%s</span>님의 이번 달 무료 문자' % escape(account['name']),
+                '<span class="orange b">%d</span> / %d(+%d)' % (len(this_month(account)), account['quota'], account['bonus']),
+                '</p>')
+
+
+def megapass_send(request, account):
+    return sent_alert(keep_message(account, request.field('myphoneno'), request.field('phoneArea0'), request.field('MsgContent')))
+
+
+def megapass_sent_list(request, account):
+    rows = ['<tr><td class="td2">%d</td><td class="td3">%s</td><td class="td4">%s</td>' % (m['id'], when(m), escape(m['recipient']))
+            + '<td><img src="/img/state.gif" title="%s"></td>' % ('성공' if m['ok'] else '실패')
+            + '<td><input type="hidden" name="msg" value="%s"></td></tr>' % escape(m['text'])
+            for m in account.get('messages', [])]
+    return page('<table>', *rows, '</table>')
+
+
+def megapass_address_book(request, account):
+    return ''.join('|'.join(fields) + '\r\n' for fields in [('이름', '휴대폰', '전화', '이메일')] + account['contacts'])
+
+
 # The pages by host and path: a page of a realm needs that realm's session.
 PAGES = {
     ('xlogon.hanafos.com', '/signup/proc.asp'): (None, hanafos_login),
@@ -208,8 +256,16 @@ PAGES = {
     ('cworld.ez-i.co.kr', '/mylgt2007/web2phone.asp'): ('ez-i', ezi_web_to_phone),
     ('cworld.ez-i.co.kr', '/mylgt2007/jsp/mp/SmsSendProc.asp'): ('ez-i', ezi_send),
     ('cworld.ez-i.co.kr', '/mylgt2007/jsp/mp/mylgt_sendlist.asp'): ('ez-i', ezi_sent_list),
+    ('megazone.megapass.net', '/common/login_form.html'): (None, megapass_login_form),
+    ('login.megapass.net', '/auth/loginauth.php'): (None, megapass_login_auth),
+    ('withkt.ktmobile.co.kr', '/auth/saidlogin.php'): (None, lambda request: page('')),
+    ('megazone.megapass.net', '/common/login_auth.html'): (None, lambda request: page('')),
+    ('megazone.megapass.net', '/top/index.html'): ('megapass', megapass_top),
+    ('mzsms.megapass.net', '/MegaSms/mobile/sms/sms_sending.html'): ('megapass', megapass_send),
+    ('mzsms.megapass.net', '/MegaSms/mobile/sms/send_list.html'): ('megapass', megapass_sent_list),
+    ('mzsms.megapass.net', '/MegaSms/mobile/sms/address_downloader.html'): ('megapass', megapass_address_book),
 }
-TLS_HOSTS = {'www.lgtelecom.com'}
+TLS_HOSTS = {'www.lgtelecom.com', 'login.megapass.net'}
 
 
 class Proxy(http.server.BaseHTTPRequestHandler):
