@@ -2,6 +2,7 @@ using Xunit;
 
 namespace SolvaVo.App.FreeSMS.Tests
 {
+    [Collection("LGTelecom")]
     public class LGTelecomTests
     {
         [Fact]

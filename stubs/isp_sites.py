@@ -37,9 +37,14 @@ ACCOUNTS = {
                          contacts=[('을지문덕', '010-5555-6666', '02-333-4444', 'eulji@example.com'),
                                    ('계백', '010-7777-8888', '', 'gye@example.com')]),
     },
+    'xpeed': {
+        'xpuser': dict(password='xp1234', name='유관순', quota=300, signed_up=True),
+        'nosms': dict(password='nosms1234', name='안중근', quota=300, signed_up=False),
+    },
 }
-DOMAINS = {'hanafos': '.hanafos.com', 'lgtelecom': '.lgtelecom.com', 'ez-i': '.ez-i.co.kr', 'megapass': '.megapass.net'}
-SITE_NAMES = {'hanafos': '하나포스', 'lgtelecom': 'LG 텔레콤', 'ez-i': 'LG 텔레콤', 'megapass': '메가패스'}
+DOMAINS = {'hanafos': '.hanafos.com', 'lgtelecom': '.lgtelecom.com', 'ez-i': '.ez-i.co.kr', 'megapass': '.megapass.net',
+           'xpeed': '.xpeed.com'}
+SITE_NAMES = {'hanafos': '하나포스', 'lgtelecom': 'LG 텔레콤', 'ez-i': 'LG 텔레콤', 'megapass': '메가패스', 'xpeed': '엑스피드'}
 SESSIONS = {}
 TOKENS = {}
 TICKETS = {}
@@ -241,6 +246,36 @@ def megapass_address_book(request, account):
     return ''.join('|'.join(fields) + '\r\n' for fields in [('이름', '휴대폰', '전화', '이메일')] + account['contacts'])
 
 
+# Xpeed: its login starts a session on xpeed.com; the message service is for the accounts signed up for it.
+
+def xpeed_login(request):
+    account = request.log_in('xpeed', request.field('mbrId'), request.field('mbrPasswd'))
+    reason = '' if account else '아이디 또는 비밀번호가 올바르지 않습니다.'
+    return form_page(request.field('retUrl'), [('mbrId', request.field('mbrId')), ('imErrMsg', reason)])
+
+
+def xpeed_login_check(request, account):
+    return page("<script>location.replace('%s');</script>" % ('/imory/index.html' if account['signed_up'] else '/imory/member/'))
+
+
+def xpeed_status(request, account):
+    return page("<script>var remainFreeStr = '무료건수 :%d';</script>" % left(account),
+                '<table><tr><td class="white"><b>%s</b>님</td></tr></table>' % escape(account['name']))
+
+
+def xpeed_send(request, account):
+    return sent_alert(keep_message(account, request.field('phone'), request.field('recv'), request.field('msg')))
+
+
+def xpeed_sent_list(request, account):
+    cell = "<td width='%d' class='line14' align='center'>%s</td>"
+    rows = ['<tr>' + cell % (20, m['id']) + cell % (94, escape(m['recipient']))
+            + cell % (60, '<font color="%s">%s</font>' % (('blue', '성공') if m['ok'] else ('red', '실패')))
+            + cell % (114, when(m)) + '</tr>'
+            for m in account.get('messages', [])]
+    return page('<table>', *rows, '</table>')
+
+
 # The pages by host and path: a page of a realm needs that realm's session.
 PAGES = {
     ('xlogon.hanafos.com', '/signup/proc.asp'): (None, hanafos_login),
@@ -264,6 +299,11 @@ PAGES = {
     ('mzsms.megapass.net', '/MegaSms/mobile/sms/sms_sending.html'): ('megapass', megapass_send),
     ('mzsms.megapass.net', '/MegaSms/mobile/sms/send_list.html'): ('megapass', megapass_sent_list),
     ('mzsms.megapass.net', '/MegaSms/mobile/sms/address_downloader.html'): ('megapass', megapass_address_book),
+    ('www.xpeed.com', '/xpeed/ImoryLogin.pcj'): (None, xpeed_login),
+    ('imory.xpeed.com', '/imory/login/loginCheck.html'): ('xpeed', xpeed_login_check),
+    ('imory.xpeed.com', '/imory/sms/mobile/mobile2.php'): ('xpeed', xpeed_status),
+    ('imory.xpeed.com', '/imory/sms/mobile/msg_send.php'): ('xpeed', xpeed_send),
+    ('imory.xpeed.com', '/imory/sms/mobile/s_sendlist_new1.php'): ('xpeed', xpeed_sent_list),
 }
 TLS_HOSTS = {'www.lgtelecom.com', 'login.megapass.net'}
 

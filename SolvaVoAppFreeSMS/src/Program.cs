@@ -54,7 +54,7 @@ namespace SolvaVo.App.FreeSMS
             }
         }
 
-        static void RunCommand(ISMSProvider provider, string line)
+        internal static void RunCommand(ISMSProvider provider, string line)
         {
             string[] words = line.Split(new char[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
             string command = (words.Length > 0) ? words[0] : string.Empty;
