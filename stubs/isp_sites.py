@@ -62,9 +62,14 @@ def visitor_page(realm):
                 '<body>로그인이 필요합니다.</body>')
 
 
+def messages(account):
+    """The messages the account has sent, in the order they were posted."""
+    return account.setdefault('messages', [])
+
+
 def this_month(account):
     now = datetime.now()
-    return [m for m in account.setdefault('messages', [])
+    return [m for m in messages(account)
             if m['ok'] and (m['time'].year, m['time'].month) == (now.year, now.month)]
 
 
@@ -76,12 +81,12 @@ def keep_message(account, sender, recipient, text):
     """Keeps a posted message; past the month's free quota it is kept as failed."""
     message = dict(id=next(IDS), time=datetime.now(), sender=sender, recipient=recipient,
                    text=text, ok=left(account) > 0)
-    account['messages'].append(message)
+    messages(account).append(message)
     return message
 
 
 def sent(account, ok=True):
-    return [m for m in account.get('messages', []) if m['ok'] == ok]
+    return [m for m in messages(account) if m['ok'] == ok]
 
 
 def when(message):
@@ -94,6 +99,9 @@ def escape(value):
 
 def alert(text):
     return page('<script>alert("%s");</script>' % text)
+
+
+WRONG_REQUEST = alert('잘못된 요청입니다.')
 
 
 def sent_alert(message):
@@ -158,7 +166,7 @@ def lgtelecom_sms_login_command(request):
 def lgtelecom_sms_login(request):
     account = TOKENS.pop(request.field('TOKEN_REQUEST'), None)
     if account is None:
-        return alert('잘못된 요청입니다.')
+        return WRONG_REQUEST
     ticket = secrets.token_hex(8)
     TICKETS[ticket] = account
     return page('<form method="post" action="http://lgtel.ez-i.co.kr/jsp/mp/smsPass.jsp">',
@@ -170,7 +178,7 @@ def ezi_pass(request):
     data = request.form.get('data', [''])
     account = TICKETS.pop(data[0], None)
     if account is None or data[1:] != [account['mobile']]:
-        return alert('잘못된 요청입니다.')
+        return WRONG_REQUEST
     request.start_session('ez-i', account)
     return page('<script>location.replace("http://cworld.ez-i.co.kr/mylgt2007/web2phone.asp");</script>')
 
@@ -189,13 +197,13 @@ def ezi_owns(request, account):
 
 def ezi_send(request, account):
     if not ezi_owns(request, account):
-        return alert('잘못된 요청입니다.')
+        return WRONG_REQUEST
     return sent_alert(keep_message(account, request.field('aliasphone'), request.field('asRphone'), request.field('message')))
 
 
 def ezi_sent_list(request, account):
     if not ezi_owns(request, account):
-        return alert('잘못된 요청입니다.')
+        return WRONG_REQUEST
     cell = '<td class="t2000">%s</td>'
     rows = ['<tr>' + ''.join(cell % escape(field) for field in (m['id'], m['sender'], m['recipient'], 'SMS', when(m)))
             + '<td><a href="#" onclick="view(%d);return false">%s</a></td></tr>' % (m['id'], escape(m['text']))
@@ -238,7 +246,7 @@ def megapass_sent_list(request, account):
     rows = ['<tr><td class="td2">%d</td><td class="td3">%s</td><td class="td4">%s</td>' % (m['id'], when(m), escape(m['recipient']))
             + '<td><img src="/img/state.gif" title="%s"></td>' % ('성공' if m['ok'] else '실패')
             + '<td><input type="hidden" name="msg" value="%s"></td></tr>' % escape(m['text'])
-            for m in account.get('messages', [])]
+            for m in messages(account)]
     return page('<table>', *rows, '</table>')
 
 
@@ -272,7 +280,7 @@ def xpeed_sent_list(request, account):
     rows = ['<tr>' + cell % (20, m['id']) + cell % (94, escape(m['recipient']))
             + cell % (60, '<font color="%s">%s</font>' % (('blue', '성공') if m['ok'] else ('red', '실패')))
             + cell % (114, when(m)) + '</tr>'
-            for m in account.get('messages', [])]
+            for m in messages(account)]
     return page('<table>', *rows, '</table>')
 
 
@@ -311,6 +319,7 @@ TLS_HOSTS = {'www.lgtelecom.com', 'login.megapass.net'}
 class Proxy(http.server.BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
     tunnel = None
+    new_cookie = None
 
     def do_CONNECT(self):
         host = self.path.rsplit(':', 1)[0]
@@ -350,7 +359,7 @@ class Proxy(http.server.BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header('Content-Type', 'text/html; charset=euc-kr')
         self.send_header('Content-Length', str(len(data)))
-        if getattr(self, 'new_cookie', None):
+        if self.new_cookie:
             self.send_header('Set-Cookie', self.new_cookie)
         self.end_headers()
         self.wfile.write(data)
