@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -28,7 +29,7 @@ namespace SolvaVo.App.FreeSMS.Tests
         public void AMessagePastTheQuotaIsInTheFailedList()
         {
             ISMSProvider hanafos = Providers.LogIn("Hanafos", "online", "online1234");
-            hanafos.Send(Providers.Package("0102000003", "무료 건수 초과"));
+            Assert.Throws<InvalidOperationException>(() => hanafos.Send(Providers.Package("0102000003", "무료 건수 초과")));
 
             Assert.Equal(0, hanafos.GetStatus().Total);
             Assert.Equal(new string[] { "무료 건수 초과" }, Providers.SentTo(hanafos, "0102000003", "실패").Select(history => history.Message));

@@ -50,17 +50,20 @@ namespace SolvaVo.App.FreeSMS.Tests
         }
 
         /// <summary>
-        /// Reads the status before and after a message is sent: the message counts as used.
+        /// Reads the status before and after a message is sent to two recipients: each counts as used.
         /// </summary>
         internal static void AssertStatusCountsASend(ISMSProvider provider, string userName, int total)
         {
             AccountStatus before = provider.GetStatus();
-            provider.Send(Package("0102000000", "안녕하세요"));
+            SMS package = Package("0102000000", "안녕하세요");
+            package.Recipients = new string[] { "0102000000", "0102000010" };
+            provider.Send(package);
             AccountStatus after = provider.GetStatus();
 
             Assert.Equal(userName, after.UserName);
             Assert.Equal(total, after.Total);
-            Assert.Equal(before.Used + 1, after.Used);
+            Assert.Equal(before.Used + 2, after.Used);
+            Assert.Single(SentTo(provider, "0102000010", "성공"));
         }
 
         /// <summary>

@@ -124,8 +124,10 @@ def hanafos_status(request, account):
 
 
 def hanafos_send(request, account):
-    recipient = request.field('var_ToNumList').split(',')[0]
-    return sent_alert(keep_message(account, request.field('var_FromNum'), recipient, request.field('Msg')))
+    """Keeps the message for each number of the list, whose unused places are left empty."""
+    kept = [keep_message(account, request.field('var_FromNum'), number, request.field('Msg'))
+            for number in request.field('var_ToNumList').split(',') if number]
+    return sent_alert(kept[-1]) if kept else WRONG_REQUEST
 
 
 def hanafos_list(ok):
@@ -219,6 +221,8 @@ def form_page(action, inputs):
 
 
 def megapass_login_form(request):
+    if request.tunnel is None:  # takes the password over https only
+        return WRONG_REQUEST
     return form_page('https://login.megapass.net/auth/loginauth.php',
                      [(name, request.field(name)) for name in ('wbSurl', 'ktloginid', 'password')])
 
@@ -313,7 +317,7 @@ PAGES = {
     ('imory.xpeed.com', '/imory/sms/mobile/msg_send.php'): ('xpeed', xpeed_send),
     ('imory.xpeed.com', '/imory/sms/mobile/s_sendlist_new1.php'): ('xpeed', xpeed_sent_list),
 }
-TLS_HOSTS = {'www.lgtelecom.com', 'login.megapass.net'}
+TLS_HOSTS = {'www.lgtelecom.com', 'megazone.megapass.net', 'login.megapass.net'}
 
 
 class Proxy(http.server.BaseHTTPRequestHandler):

@@ -141,7 +141,7 @@ namespace SolvaVo.App.FreeSMS
 
             if (loginResult.Contains("하나포스 로그인"))
             {
-                throw new Exception("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
+                throw new InvalidOperationException("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
             }
         }
 
@@ -231,7 +231,7 @@ namespace SolvaVo.App.FreeSMS
             parameters.AddItem("Msg", package.Message);
             parameters.AddItem("EmoIdx", 0);
             parameters.AddItem("SendLenCount", 1);
-            parameters.AddItem("var_ToNumList", package.Recipients[0].Replace("-", "") + ",,,,,,,,,,,,,,,,,,,,,,,,,,,,,");
+            parameters.AddItem("var_ToNumList", string.Join(",", package.Recipients).Replace("-", "") + ",,,,,,,,,,,,,,,,,,,,,,,,,,,,,");
             parameters.AddItem("var_FromNum", package.MyNumber.Replace("-", ""));
             parameters.AddItem("var_Reserved", "F");
             parameters.AddItem("ReserveTime", "2008-02-29 01:44:00");
@@ -240,7 +240,10 @@ namespace SolvaVo.App.FreeSMS
             parameters.AddItem("vurl", 103);
 
             TheWebAgent.ThePostHandler = parameters;
-            TheWebAgent.SendRequestAndReadAllHtml();
+            if (!TheWebAgent.SendRequestAndReadAllHtml().Contains("전송되었습니다."))
+            {
+                throw new InvalidOperationException("문자 메시지를 보낼 수 없습니다.");
+            }
         }
     }
 }

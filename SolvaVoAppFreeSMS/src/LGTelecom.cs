@@ -128,12 +128,16 @@ namespace SolvaVo.App.FreeSMS
             HTML = TheWebAgent.SendRequestAndReadAllHtml();
 
             StartIndex = HTML.IndexOf("TOKEN_REQUEST\" \tvalue=\"");
+            if (StartIndex == -1)
+            {
+                throw new InvalidOperationException("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
+            }
             StartIndex = StartIndex + "TOKEN_REQUEST\" \tvalue=\"".Length;
             EndIndex = HTML.IndexOf("\"", StartIndex);
             string token = HTML.Substring(StartIndex, EndIndex - StartIndex);
             if (token.Length < 5)
             {
-                throw new Exception("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
+                throw new InvalidOperationException("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
             }
 
             StartIndex = HTML.IndexOf("class=\"name\"><strong>", EndIndex);
@@ -249,22 +253,28 @@ namespace SolvaVo.App.FreeSMS
 
         private void SendAtomic(SMS package)
         {
-            TheWebAgent.GoToNext("http://cworld.ez-i.co.kr/mylgt2007/jsp/mp/SmsSendProc.asp");
-            StringPost post = new StringPost(TheKoreanEncoding);
-            post.AddItem("sendcheck", "N");
-            post.AddItem("gubun", "W");
-            post.AddItem("phonecount", 1);
-            post.AddItem("msgcnt", 1);
-            post.AddItem("price", 20);
-            post.AddItem("namezmoney", 0);
-            post.AddItem("UI", UI);
-            post.AddItem("MUI", MUI);
-            post.AddItem("message", package.Message);
-            post.AddItem("msglen", TheKoreanEncoding.GetByteCount(package.Message));
-            post.AddItem("aliasphone", package.MyNumber);						// 보내는 사람 번호
-            post.AddItem("asRphone", package.Recipients[0]);					// 받는 사람 번호
-            TheWebAgent.ThePostHandler = post;
-            TheWebAgent.SendRequestAndReadAllHtml();
+            foreach (string recipient in package.Recipients)
+            {
+                TheWebAgent.GoToNext("http://cworld.ez-i.co.kr/mylgt2007/jsp/mp/SmsSendProc.asp");
+                StringPost post = new StringPost(TheKoreanEncoding);
+                post.AddItem("sendcheck", "N");
+                post.AddItem("gubun", "W");
+                post.AddItem("phonecount", 1);
+                post.AddItem("msgcnt", 1);
+                post.AddItem("price", 20);
+                post.AddItem("namezmoney", 0);
+                post.AddItem("UI", UI);
+                post.AddItem("MUI", MUI);
+                post.AddItem("message", package.Message);
+                post.AddItem("msglen", TheKoreanEncoding.GetByteCount(package.Message));
+                post.AddItem("aliasphone", package.MyNumber);						// 보내는 사람 번호
+                post.AddItem("asRphone", recipient);					// 받는 사람 번호
+                TheWebAgent.ThePostHandler = post;
+                if (!TheWebAgent.SendRequestAndReadAllHtml().Contains("전송되었습니다."))
+                {
+                    throw new InvalidOperationException("문자 메시지를 보낼 수 없습니다.");
+                }
+            }
         }
     }
 }

@@ -111,7 +111,7 @@ namespace SolvaVo.App.FreeSMS
 
         public void Login(string id, string password)
         {
-            TheWebAgent.GoToNext("http://megazone.megapass.net/common/login_form.html");
+            TheWebAgent.GoToNext("https://megazone.megapass.net/common/login_form.html");
             
             StringPost post = new StringPost();
             post.AddItem("wbSurl", "http://megazone.megapass.net/top/index.html");
@@ -135,7 +135,7 @@ namespace SolvaVo.App.FreeSMS
 
             if (result.Contains("%26wbResult%3DN%26"))
                 //wbResult=N means that your login result is not accepted by official results. Your ID and password might be false, or you might be banned. 
-                throw new Exception("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
+                throw new InvalidOperationException("로그인할 수 없습니다. ID, 비밀 번호를 확인하십시오.");
 
             TheWebAgent.GoToNext("http://withkt.ktmobile.co.kr/auth/saidlogin.php");
 
@@ -227,20 +227,24 @@ namespace SolvaVo.App.FreeSMS
 
         void SendAtomic(SMS package)
         {
-            TheWebAgent.GoToNext("http://mzsms.megapass.net/MegaSms/mobile/sms/sms_sending.html");
-            StringPost post = new StringPost(TheKoreanEncoding);
+            foreach (string recipient in package.Recipients)
+            {
+                TheWebAgent.GoToNext("http://mzsms.megapass.net/MegaSms/mobile/sms/sms_sending.html");
+                StringPost post = new StringPost(TheKoreanEncoding);
 
-            post.AddItem("reName", "|NULL");
-            post.AddItem("reNum", "|" + package.Recipients[0] + ",");
-            post.AddItem("reserveDate");
-            post.AddItem("pageNo");
-            post.AddItem("MsgContent", package.Message);
-            post.AddItem("myphoneno", package.MyNumber);
-            post.AddItem("phoneArea0", package.Recipients[0]);
+                post.AddItem("reName", "|NULL");
+                post.AddItem("reNum", "|" + recipient + ",");
+                post.AddItem("reserveDate");
+                post.AddItem("pageNo");
+                post.AddItem("MsgContent", package.Message);
+                post.AddItem("myphoneno", package.MyNumber);
+                post.AddItem("phoneArea0", recipient);
 
-            TheWebAgent.ThePostHandler = post;
+                TheWebAgent.ThePostHandler = post;
 
-            TheWebAgent.SendRequestAndReadAllHtml();
+                if (!TheWebAgent.SendRequestAndReadAllHtml().Contains("전송되었습니다."))
+                    throw new InvalidOperationException("문자 메시지를 보낼 수 없습니다.");
+            }
         }
     }
 }

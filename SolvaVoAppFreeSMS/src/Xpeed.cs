@@ -137,12 +137,15 @@ namespace SolvaVo.App.FreeSMS
             string data = TheWebAgent.SendRequestAndReadAllHtml();
 
             int ptr = 0, ptr2 = 0;
-            ptr = data.IndexOf("\"imErrMsg\" value=\"") + "\"imErrMsg\" value=\"".Length;
+            ptr = data.IndexOf("\"imErrMsg\" value=\"");
+            if (ptr == -1)
+                throw new InvalidOperationException("웹 서버의 응답이 예상과 다릅니다.");
+            ptr += "\"imErrMsg\" value=\"".Length;
             ptr2 = data.IndexOf("\"", ptr);
             string errMsg = data.Substring(ptr, ptr2 - ptr);
 
             if (errMsg.Length > 0)
-                throw new Exception("로그인할 수 없습니다. " + errMsg);
+                throw new InvalidOperationException("로그인할 수 없습니다. " + errMsg);
 
             // 이렇게 한 번 더 해줘야 한다!! 이게 있다면 로그인 실패이다!!!
             TheWebAgent.GoToNext("http://imory.xpeed.com/imory/login/loginCheck.html");
@@ -230,28 +233,32 @@ namespace SolvaVo.App.FreeSMS
 
         void SendAtomic(SMS package)
         {
-            TheWebAgent.GoToNext("http://imory.xpeed.com/imory/sms/mobile/msg_send.php");
-            StringPost pow = new StringPost(TheKoreanEncoding);
-            pow.AddItem("msg", package.Message);
-            pow.AddItem("msglen");
-            pow.AddItem("remainFreeStr");
-            pow.AddItem("recv_temp");
-            pow.AddItem("rCount", 1);
-            pow.AddItem("phone", package.MyNumber);
-            pow.AddItem("year", "2008");
-            pow.AddItem("month", "02");
-            pow.AddItem("day", "29");
-            pow.AddItem("hour");
-            pow.AddItem("minute");
-            pow.AddItem("recv", package.Recipients[0]);
-            pow.AddItem("sendCount", 1);
-            pow.AddItem("svcId", "SMS");
-            pow.AddItem("resvFlag", "N");
-            pow.AddItem("sendTime", "NOW");
+            foreach (string recipient in package.Recipients)
+            {
+                TheWebAgent.GoToNext("http://imory.xpeed.com/imory/sms/mobile/msg_send.php");
+                StringPost pow = new StringPost(TheKoreanEncoding);
+                pow.AddItem("msg", package.Message);
+                pow.AddItem("msglen");
+                pow.AddItem("remainFreeStr");
+                pow.AddItem("recv_temp");
+                pow.AddItem("rCount", 1);
+                pow.AddItem("phone", package.MyNumber);
+                pow.AddItem("year", "2008");
+                pow.AddItem("month", "02");
+                pow.AddItem("day", "29");
+                pow.AddItem("hour");
+                pow.AddItem("minute");
+                pow.AddItem("recv", recipient);
+                pow.AddItem("sendCount", 1);
+                pow.AddItem("svcId", "SMS");
+                pow.AddItem("resvFlag", "N");
+                pow.AddItem("sendTime", "NOW");
 
-            pow.AddItem("msg_type", 0);
-            TheWebAgent.ThePostHandler = pow;
-            TheWebAgent.SendRequestAndReadAllHtml();
+                pow.AddItem("msg_type", 0);
+                TheWebAgent.ThePostHandler = pow;
+                if (!TheWebAgent.SendRequestAndReadAllHtml().Contains("전송되었습니다."))
+                    throw new InvalidOperationException("문자 메시지를 보낼 수 없습니다.");
+            }
         }
 
         #endregion
