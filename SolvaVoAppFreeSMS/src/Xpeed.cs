@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using SolvaVo.App.FreeSMS;
 using SolvaVo.Library.Web;
 using System.Globalization;
 
@@ -14,7 +13,7 @@ namespace SolvaVo.App.FreeSMS
 
         public Xpeed()
         {
-            TheKoreanEncoding = System.Text.Encoding.GetEncoding("EUC-KR");
+            TheKoreanEncoding = Encoding.GetEncoding("EUC-KR");
             TheWebAgent = new SWebAgent(TheKoreanEncoding);
         }
 
@@ -80,13 +79,13 @@ namespace SolvaVo.App.FreeSMS
 
                 DateTime sent = DateTime.Parse(dateString, culture);
 
-                SentHistory x = new SentHistory();
-                x.ID = id;
-                x.Recipients = new string[] { recipient };
-                x.Sent = sent;
-                x.Status = statusString;
+                SentHistory history = new SentHistory();
+                history.ID = id;
+                history.Recipients = new string[] { recipient };
+                history.Sent = sent;
+                history.Status = statusString;
 
-                histories.Add(x);
+                histories.Add(history);
             }
 
             // SMS_List_Details2_pop.asp
@@ -114,12 +113,12 @@ namespace SolvaVo.App.FreeSMS
                 ptr2 = data.IndexOf("<", ptr);
                 string recipient = data.Substring(ptr, ptr2 - ptr);
 
-                SentHistory x = new SentHistory();
-                x.Message = message;
-                x.Recipients = new string[] { recipient };
-                x.Status = "실패";
+                SentHistory history = new SentHistory();
+                history.Message = message;
+                history.Recipients = new string[] { recipient };
+                history.Status = "실패";
 
-                histories.Add(x);
+                histories.Add(history);
             }
 
             return histories.ToArray();
@@ -129,11 +128,11 @@ namespace SolvaVo.App.FreeSMS
         {
             TheWebAgent.GoToNext("http://www.xpeed.com/xpeed/ImoryLogin.pcj");
 
-            StringPost pow = new StringPost();
+            StringPost post = new StringPost();
             string encodedId = FormEncode(id);
             string encodedPassword = FormEncode(password);
-            pow.AddRawItems("retUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Flogin%2FloginCheck.html&imErrUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Flogin%2Findex.html&mbrId=" + encodedId + "&mbrPasswd=" + encodedPassword + "&siteGb=IMORY&imTarget=self&imSaveUserIdYn=&imRetUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Findex.html&iUserId=" + encodedId + "&iUserPasswd=" + encodedPassword + "&x=21&y=16");
-            TheWebAgent.ThePostHandler = pow;
+            post.AddRawItems("retUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Flogin%2FloginCheck.html&imErrUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Flogin%2Findex.html&mbrId=" + encodedId + "&mbrPasswd=" + encodedPassword + "&siteGb=IMORY&imTarget=self&imSaveUserIdYn=&imRetUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Findex.html&iUserId=" + encodedId + "&iUserPasswd=" + encodedPassword + "&x=21&y=16");
+            TheWebAgent.ThePostHandler = post;
             string data = TheWebAgent.SendRequestAndReadAllHtml();
 
             int ptr = 0, ptr2 = 0;
@@ -150,9 +149,9 @@ namespace SolvaVo.App.FreeSMS
             // 이렇게 한 번 더 해줘야 한다!! 이게 있다면 로그인 실패이다!!!
             TheWebAgent.GoToNext("http://imory.xpeed.com/imory/login/loginCheck.html");
 
-            StringPost pow2 = new StringPost();
-            pow2.AddRawItems("mbrId=" + encodedId + "&dbSize=&svcYn=&imErrMsg=&imTarget=self&imSaveUserIdYn=&imRetUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Findex.html&retUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Flogin%2FloginCheck.html&addYn=Y");
-            TheWebAgent.ThePostHandler = pow2;
+            StringPost post2 = new StringPost();
+            post2.AddRawItems("mbrId=" + encodedId + "&dbSize=&svcYn=&imErrMsg=&imTarget=self&imSaveUserIdYn=&imRetUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Findex.html&retUrl=http%3A%2F%2Fimory.xpeed.com%2Fimory%2Flogin%2FloginCheck.html&addYn=Y");
+            TheWebAgent.ThePostHandler = post2;
             data = TheWebAgent.SendRequestAndReadAllHtml();
 
             if (data.Contains("<script>location.replace('/imory/member/');</script>"))
@@ -214,9 +213,7 @@ namespace SolvaVo.App.FreeSMS
             {
                 SMS[] fragments = package.Fragment();
 
-                const FragmentOptions order = FragmentOptions.ReverseOrder;
-
-                if ((package.Options & FragmentOptions.ReverseOrder) == order)
+                if ((package.Options & FragmentOptions.ReverseOrder) == FragmentOptions.ReverseOrder)
                 {
                     for (int i = fragments.Length - 1; i >= 0; i--)
                         SendAtomic(fragments[i]);
@@ -236,26 +233,26 @@ namespace SolvaVo.App.FreeSMS
             foreach (string recipient in package.Recipients)
             {
                 TheWebAgent.GoToNext("http://imory.xpeed.com/imory/sms/mobile/msg_send.php");
-                StringPost pow = new StringPost(TheKoreanEncoding);
-                pow.AddItem("msg", package.Message);
-                pow.AddItem("msglen");
-                pow.AddItem("remainFreeStr");
-                pow.AddItem("recv_temp");
-                pow.AddItem("rCount", 1);
-                pow.AddItem("phone", package.MyNumber);
-                pow.AddItem("year", "2008");
-                pow.AddItem("month", "02");
-                pow.AddItem("day", "29");
-                pow.AddItem("hour");
-                pow.AddItem("minute");
-                pow.AddItem("recv", recipient);
-                pow.AddItem("sendCount", 1);
-                pow.AddItem("svcId", "SMS");
-                pow.AddItem("resvFlag", "N");
-                pow.AddItem("sendTime", "NOW");
+                StringPost post = new StringPost(TheKoreanEncoding);
+                post.AddItem("msg", package.Message);
+                post.AddItem("msglen");
+                post.AddItem("remainFreeStr");
+                post.AddItem("recv_temp");
+                post.AddItem("rCount", 1);
+                post.AddItem("phone", package.MyNumber);
+                post.AddItem("year", "2008");
+                post.AddItem("month", "02");
+                post.AddItem("day", "29");
+                post.AddItem("hour");
+                post.AddItem("minute");
+                post.AddItem("recv", recipient);
+                post.AddItem("sendCount", 1);
+                post.AddItem("svcId", "SMS");
+                post.AddItem("resvFlag", "N");
+                post.AddItem("sendTime", "NOW");
 
-                pow.AddItem("msg_type", 0);
-                TheWebAgent.ThePostHandler = pow;
+                post.AddItem("msg_type", 0);
+                TheWebAgent.ThePostHandler = post;
                 if (!TheWebAgent.SendRequestAndReadAllHtml().Contains("전송되었습니다."))
                     throw new InvalidOperationException("문자 메시지를 보낼 수 없습니다.");
             }
