@@ -192,29 +192,29 @@ namespace SolvaVo.App.FreeSMS
             StartIndex = HTML.IndexOf("<strong>남은건수</strong> <strong><span class=\"accent\">");
             StartIndex = StartIndex + "<strong>남은건수</strong> <strong><span class=\"accent\">".Length;
             EndIndex = HTML.IndexOf("<", StartIndex);
-            string SrtRemain = HTML.Substring(StartIndex, EndIndex - StartIndex);
+            string StrRemain = HTML.Substring(StartIndex, EndIndex - StartIndex);
 
             StartIndex = HTML.IndexOf("<strong>전송건수</strong> <strong><span class=\"accent\">");
             StartIndex = StartIndex + "<strong>전송건수</strong> <strong><span class=\"accent\">".Length;
             EndIndex = HTML.IndexOf("<", StartIndex);
-            string SrtUsed = HTML.Substring(StartIndex, EndIndex - StartIndex);
+            string StrUsed = HTML.Substring(StartIndex, EndIndex - StartIndex);
 
             int Remain = 0, Used = 0;
-            if (SrtRemain.Length == 0)
+            if (StrRemain.Length == 0)
             {
                 Remain = 50;
             }
             else
             {
-                Remain = int.Parse(SrtRemain);
+                Remain = int.Parse(StrRemain);
             }
-            if (SrtUsed.Length == 0)
+            if (StrUsed.Length == 0)
             {
                 Used = 0;
             }
             else
             {
-                Used = int.Parse(SrtUsed);
+                Used = int.Parse(StrUsed);
             }
 
             AccountStatus TheStatus = new AccountStatus();
