@@ -139,10 +139,10 @@ namespace SolvaVo.App.FreeSMS
 
             TheWebAgent.GoToNext("http://withkt.ktmobile.co.kr/auth/saidlogin.php");
 
-            StringPost jasangpay = new StringPost();
+            StringPost saidLogin = new StringPost();
             param.Parse(ref result); //yeah. Same HTML page with different data.
-            jasangpay.AddItemRange(param[0].InputElements);
-            TheWebAgent.ThePostHandler = jasangpay;
+            saidLogin.AddItemRange(param[0].InputElements);
+            TheWebAgent.ThePostHandler = saidLogin;
 
             TheWebAgent.SendRequestAndClose();
 
@@ -177,20 +177,20 @@ namespace SolvaVo.App.FreeSMS
                 throw new Exception("웹 서버의 응답이 예상과 다릅니다.");
             begin += " / ".Length;
             end = result.IndexOf("\r", begin);
-            string Remaining = result.Substring(begin, end - begin); //I can't trust number parsing of KT Mega
+            string Quota = result.Substring(begin, end - begin); //I can't trust number parsing of KT Mega
 
-            int ipresult = Remaining.IndexOf("(+"); //I have to intercept "100(+10)" => 100
+            int bonusIndex = Quota.IndexOf("(+"); //I have to intercept "100(+10)" => 100
             int Total, More;
-            if (ipresult > -1)
+            if (bonusIndex > -1)
             { //"100(+10)", 110 is the total number of free SMSs. 
-                end = Remaining.IndexOf(")", ipresult + 2);
-                More = Int32.Parse(Remaining.Substring(ipresult + 2, end - ipresult - 2));
-                Remaining = Remaining.Substring(0, ipresult);
-                Total = Int32.Parse(Remaining) + More;
+                end = Quota.IndexOf(")", bonusIndex + 2);
+                More = Int32.Parse(Quota.Substring(bonusIndex + 2, end - bonusIndex - 2));
+                Quota = Quota.Substring(0, bonusIndex);
+                Total = Int32.Parse(Quota) + More;
             }
             else //"100"
             {
-                Total = Int32.Parse(Remaining);
+                Total = Int32.Parse(Quota);
             }
 
             return new AccountStatus
