@@ -70,8 +70,8 @@ namespace SolvaVo.App.FreeSMS
 
         public SentHistory[] GetHistories()
         {
-            System.Globalization.CultureInfo provider =
-                new System.Globalization.CultureInfo("ko-KR");
+            CultureInfo provider =
+                new CultureInfo("ko-KR");
 
             TheWebAgent.GoToNext(@"http://smszone.hanafos.com/MyPage/SMS_List_Details_pop.asp");
             string contents = TheWebAgent.SendRequestAndReadAllHtml();

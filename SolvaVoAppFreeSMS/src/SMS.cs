@@ -16,7 +16,7 @@ namespace SolvaVo.App.FreeSMS
         /// EUC-KR stores Korean characters as two bytes and ASCII as one, so the limits below count
         /// bytes, not characters.
         /// </summary>
-        static System.Text.Encoding KoreanEncoding = System.Text.Encoding.GetEncoding("EUC-KR");
+        static Encoding KoreanEncoding = Encoding.GetEncoding("EUC-KR");
         public string MyNumber;
         public string[] Recipients;
         public string Message;
@@ -59,7 +59,7 @@ namespace SolvaVo.App.FreeSMS
                 }
                 else
                 {
-                    ms.WriteByte((byte)message[i]);
+                    ms.WriteByte(message[i]);
                     i++;
                 }
                 if (ms.Position == 80)
